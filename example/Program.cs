@@ -10,5 +10,46 @@ internal static class Program
         PPR.Plugin plugin = new GameObject("BepInEx_Manager").AddComponent<PPR.Plugin>();
         Console.WriteLine($"Settings from {plugin.Config.ConfigFilePath}: effect {PPR.PPRConfig.VFXPrefab.Value}, parry window {PPR.PPRConfig.ParryWindow.Value}s");
         new GameObject("_GameMain").AddComponent<Game>();
+
+        Console.WriteLine("\n== Parry and counter ==");
+        Player player = new GameObject("Player").AddComponent<Player>();
+        Player.m_localPlayer = player;
+        player.m_leftItem = Item(ItemDrop.ItemData.ItemType.Shield, 1.5f, "");
+        player.m_rightItem = Item(ItemDrop.ItemData.ItemType.OneHandedWeapon, 1f, "sword_secondary");
+        Humanoid greydwarf = new GameObject("Greydwarf").AddComponent<Humanoid>();
+        player.m_blockTimer = 0f;
+        Engine.Step(0.05f);
+        float health = player.m_health;
+        player.Damage(Hit(40f, greydwarf, false));
+        Console.WriteLine($"Blocked a 40-damage hit {player.m_blockTimer:F2}s after raising the shield: {health - player.m_health} taken");
+        player.m_blockTimer = -1f;
+        health = player.m_health;
+        player.Damage(Hit(40f, greydwarf, false));
+        Console.WriteLine($"Second 40-damage hit in the counter window: {health - player.m_health} taken");
+        player.StartAttack(greydwarf, true);
+        while (player.InAttack())
+        {
+            Engine.Step(0.25f);
+            Console.WriteLine($"Counter swing: animation speed {player.m_animationSpeed}");
+        }
+        Engine.Step(0.25f);
+        Console.WriteLine($"After the counter: animation speed {player.m_animationSpeed}");
+    }
+
+    private static ItemDrop.ItemData Item(ItemDrop.ItemData.ItemType type, float timedBlockBonus, string secondaryAttack)
+    {
+        ItemDrop.ItemData item = new ItemDrop.ItemData();
+        item.m_shared.m_itemType = type;
+        item.m_shared.m_timedBlockBonus = timedBlockBonus;
+        item.m_shared.m_secondaryAttack = secondaryAttack;
+        return item;
+    }
+
+    private static HitData Hit(float damage, Character attacker, bool ranged)
+    {
+        HitData hit = new HitData { m_ranged = ranged };
+        hit.m_damage.m_slash = damage;
+        hit.SetAttacker(attacker);
+        return hit;
     }
 }

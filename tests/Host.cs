@@ -29,6 +29,57 @@ internal static class Host
         return log.ToString();
     }
 
+    public static ItemDrop.ItemData Item(ItemDrop.ItemData.ItemType type, float timedBlockBonus = 1f, string secondaryAttack = "")
+    {
+        ItemDrop.ItemData item = new ItemDrop.ItemData();
+        item.m_shared.m_itemType = type;
+        item.m_shared.m_timedBlockBonus = timedBlockBonus;
+        item.m_shared.m_secondaryAttack = secondaryAttack;
+        return item;
+    }
+
+    /// <summary>A new local player with a shield of timed block bonus 1.5 and a sword with a secondary attack.</summary>
+    public static Player NewPlayer()
+    {
+        GameObject go = new GameObject("Player");
+        go.AddComponent<Collider>();
+        Player player = go.AddComponent<Player>();
+        player.m_leftItem = Item(ItemDrop.ItemData.ItemType.Shield, 1.5f);
+        player.m_rightItem = Item(ItemDrop.ItemData.ItemType.OneHandedWeapon, 1f, "sword_secondary");
+        Player.m_localPlayer = player;
+        return player;
+    }
+
+    public static T NewCharacter<T>(string name, ItemDrop.ItemData weapon = null) where T : Humanoid, new()
+    {
+        GameObject go = new GameObject(name);
+        go.AddComponent<Collider>();
+        T character = go.AddComponent<T>();
+        character.m_leftItem = weapon;
+        return character;
+    }
+
+    public static HitData Hit(float damage, Character attacker = null, bool ranged = false)
+    {
+        HitData hit = new HitData { m_ranged = ranged };
+        hit.m_damage.m_slash = damage;
+        hit.SetAttacker(attacker);
+        return hit;
+    }
+
+    /// <summary>The player takes the hit with the shield raised for the given seconds, then lowers it.</summary>
+    public static string Block(Player player, float blockTimer, HitData hit)
+    {
+        player.m_blockTimer = blockTimer;
+        try { return Capture(() => player.Damage(hit)); }
+        finally { player.m_blockTimer = -1f; }
+    }
+
+    public static void Frames(int count, float deltaTime)
+    {
+        for (int i = 0; i < count; i++) Engine.Step(deltaTime);
+    }
+
     /// <summary>Runs the action with the entry set to the value, then puts the old value back.</summary>
     public static void With<T>(ConfigEntry<T> entry, T value, Action action)
     {
