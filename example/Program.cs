@@ -11,6 +11,12 @@ internal static class Program
         Console.WriteLine($"Settings from {plugin.Config.ConfigFilePath}: effect {PPR.PPRConfig.VFXPrefab.Value}, parry window {PPR.PPRConfig.ParryWindow.Value}s");
         new GameObject("_GameMain").AddComponent<Game>();
 
+        ZNetScene scene = new GameObject("_NetScene").AddComponent<ZNetScene>();
+        GameObject effectPrefab = new GameObject("vfx_blocked");
+        effectPrefab.AddComponent<ZNetView>();
+        effectPrefab.AddComponent<Light>();
+        scene.m_prefabs.Add(effectPrefab);
+
         Console.WriteLine("\n== Parry and counter ==");
         Player player = new GameObject("Player").AddComponent<Player>();
         Player.m_localPlayer = player;
@@ -22,6 +28,10 @@ internal static class Program
         float health = player.m_health;
         player.Damage(Hit(40f, greydwarf, false));
         Console.WriteLine($"Blocked a 40-damage hit {player.m_blockTimer:F2}s after raising the shield: {health - player.m_health} taken");
+        Engine.Step(0.02f);
+        Transform effect = player.transform.GetChild(0);
+        Console.WriteLine($"One frame later: effect {effect.name} at {effect.position - player.transform.position} from the player, " +
+            $"colour {effect.GetComponent<Light>().color}, network view left: {effect.GetComponent<ZNetView>() != null}");
         player.m_blockTimer = -1f;
         health = player.m_health;
         player.Damage(Hit(40f, greydwarf, false));

@@ -17,7 +17,22 @@ internal static class Host
     {
         LoadLog = Capture(() => Plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>());
         new GameObject("_GameMain").AddComponent<Game>();
+        ZNetScene scene = new GameObject("_NetScene").AddComponent<ZNetScene>();
+        GameObject vfx = new GameObject("vfx_blocked");
+        vfx.AddComponent<ZNetView>();
+        vfx.AddComponent<ZSyncTransform>();
+        vfx.AddComponent<ZSyncAnimation>();
+        vfx.AddComponent<Aoe>();
+        vfx.AddComponent<Light>();
+        vfx.AddComponent<Renderer>().materials = new[] { new Material("_Color", "_TintColor", "_EmissionColor") { color = HalfWhite } };
+        GameObject sparks = new GameObject("sparks");
+        sparks.transform.SetParent(vfx.transform, false);
+        ParticleSystem.MainModule main = sparks.AddComponent<ParticleSystem>().main;
+        main.startColor = new ParticleSystem.MinMaxGradient(HalfWhite);
+        scene.m_prefabs.Add(vfx);
     }
+
+    public static readonly Color HalfWhite = new Color(1f, 1f, 1f, 0.5f);
 
     public static string Capture(Action action)
     {
