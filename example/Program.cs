@@ -1,6 +1,8 @@
 // The start: does the mod loader's part (adds Plugin to a GameObject) and the game's part.
 using System;
+using System.Linq;
 using UnityEngine;
+using Object = UnityEngine.Object;
 
 internal static class Program
 {
@@ -15,10 +17,14 @@ internal static class Program
         GameObject effectPrefab = new GameObject("vfx_blocked");
         effectPrefab.AddComponent<ZNetView>();
         effectPrefab.AddComponent<Light>();
-        scene.m_prefabs.Add(effectPrefab);
+        GameObject arrowPrefab = new GameObject("arrow");
+        arrowPrefab.AddComponent<Projectile>();
+        scene.m_prefabs.AddRange(new[] { effectPrefab, arrowPrefab });
 
         Console.WriteLine("\n== Parry and counter ==");
-        Player player = new GameObject("Player").AddComponent<Player>();
+        GameObject playerObject = new GameObject("Player");
+        playerObject.AddComponent<Collider>();
+        Player player = playerObject.AddComponent<Player>();
         Player.m_localPlayer = player;
         player.m_leftItem = Item(ItemDrop.ItemData.ItemType.Shield, 1.5f, "");
         player.m_rightItem = Item(ItemDrop.ItemData.ItemType.OneHandedWeapon, 1f, "sword_secondary");
@@ -44,6 +50,23 @@ internal static class Program
         }
         Engine.Step(0.25f);
         Console.WriteLine($"After the counter: animation speed {player.m_animationSpeed}");
+
+        Console.WriteLine("\n== An arrow parried and sent back ==");
+        GameObject archerObject = new GameObject("Archer");
+        archerObject.AddComponent<Collider>();
+        Humanoid archer = archerObject.AddComponent<Humanoid>();
+        archer.m_leftItem = Item(ItemDrop.ItemData.ItemType.Bow, 1f, "");
+        Projectile arrow = Object.Instantiate(arrowPrefab, new Vector3(0f, 1.5f, 20f), Quaternion.identity).GetComponent<Projectile>();
+        arrow.Setup(archer, new Vector3(0f, 0f, -30f), 0f, Hit(20f, archer, true), null, null);
+        player.m_blockTimer = 0f;
+        Engine.Step(0.05f);
+        arrow.OnHit(player.GetComponent<Collider>(), player.transform.position);
+        player.m_blockTimer = -1f;
+        Projectile sentBack = Object.FindObjectsOfType<Projectile>().First(p => p.m_owner == player);
+        Console.WriteLine($"Sent back: {sentBack.name}, damage {sentBack.m_damage.GetTotalDamage()}, direction {sentBack.m_vel.normalized}; archer staggered: {archer.IsStaggering()}");
+        health = archer.m_health;
+        sentBack.OnHit(archerObject.GetComponent<Collider>(), archer.transform.position);
+        Console.WriteLine($"Archer's health: {health} before the arrow, {archer.m_health} after");
     }
 
     private static ItemDrop.ItemData Item(ItemDrop.ItemData.ItemType type, float timedBlockBonus, string secondaryAttack)

@@ -29,7 +29,12 @@ internal static class Host
         sparks.transform.SetParent(vfx.transform, false);
         ParticleSystem.MainModule main = sparks.AddComponent<ParticleSystem>().main;
         main.startColor = new ParticleSystem.MinMaxGradient(HalfWhite);
-        scene.m_prefabs.Add(vfx);
+        GameObject arrow = new GameObject("arrow");
+        arrow.AddComponent<Projectile>();
+        GameObject blob = new GameObject("blob_aoe");
+        blob.AddComponent<Aoe>();
+        blob.AddComponent<Rigidbody>();
+        scene.m_prefabs.AddRange(new[] { vfx, arrow, blob });
     }
 
     public static readonly Color HalfWhite = new Color(1f, 1f, 1f, 0.5f);
@@ -83,10 +88,12 @@ internal static class Host
     }
 
     /// <summary>The player takes the hit with the shield raised for the given seconds, then lowers it.</summary>
-    public static string Block(Player player, float blockTimer, HitData hit)
+    public static string Block(Player player, float blockTimer, HitData hit) => Block(player, blockTimer, () => player.Damage(hit));
+
+    public static string Block(Player player, float blockTimer, Action hits)
     {
         player.m_blockTimer = blockTimer;
-        try { return Capture(() => player.Damage(hit)); }
+        try { return Capture(hits); }
         finally { player.m_blockTimer = -1f; }
     }
 
