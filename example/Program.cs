@@ -1,5 +1,7 @@
 // The start: does the mod loader's part (adds Plugin to a GameObject) and the game's part.
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using UnityEngine;
 using Object = UnityEngine.Object;
@@ -67,6 +69,17 @@ internal static class Program
         health = archer.m_health;
         sentBack.OnHit(archerObject.GetComponent<Collider>(), archer.transform.position);
         Console.WriteLine($"Archer's health: {health} before the arrow, {archer.m_health} after");
+
+        Console.WriteLine("\n== RemoveObjects with a destroyed effect view still listed ==");
+        GameObject ghost = Object.Instantiate(effectPrefab, Vector3.zero, Quaternion.identity);
+        ZDO zdo = new ZDO { m_prefab = effectPrefab.name.GetStableHashCode() };
+        scene.m_instances[zdo] = ghost.GetComponent<ZNetView>();
+        Object.Destroy(ghost);
+        string report = Path.Combine(Path.GetDirectoryName(typeof(PPR.Plugin).Assembly.Location), "PPR-freeze-report.txt");
+        string before = File.Exists(report) ? File.ReadAllText(report) : "";
+        try { scene.RemoveObjects(new List<ZDO>(), new List<ZDO>()); }
+        catch (NullReferenceException e) { Console.WriteLine($"Caught: {e.GetType().Name}: {e.Message}"); }
+        Console.WriteLine($"Report {report}, new section:\n{File.ReadAllText(report).Substring(before.Length)}");
     }
 
     private static ItemDrop.ItemData Item(ItemDrop.ItemData.ItemType type, float timedBlockBonus, string secondaryAttack)
