@@ -34,7 +34,7 @@ internal static class Program
         player.m_blockTimer = 0f;
         Engine.Step(0.05f);
         float health = player.m_health;
-        player.Damage(Hit(40f, greydwarf, false));
+        player.Damage(Hit(40f, greydwarf));
         Console.WriteLine($"Blocked a 40-damage hit {player.m_blockTimer:F2}s after raising the shield: {health - player.m_health} taken");
         Engine.Step(0.02f);
         Transform effect = player.transform.GetChild(0);
@@ -42,7 +42,7 @@ internal static class Program
             $"colour {effect.GetComponent<Light>().color}, network view left: {effect.GetComponent<ZNetView>() != null}");
         player.m_blockTimer = -1f;
         health = player.m_health;
-        player.Damage(Hit(40f, greydwarf, false));
+        player.Damage(Hit(40f, greydwarf));
         Console.WriteLine($"Second 40-damage hit in the counter window: {health - player.m_health} taken");
         player.StartAttack(greydwarf, true);
         while (player.InAttack())
@@ -59,7 +59,7 @@ internal static class Program
         Humanoid archer = archerObject.AddComponent<Humanoid>();
         archer.m_leftItem = Item(ItemDrop.ItemData.ItemType.Bow, 1f, "");
         Projectile arrow = Object.Instantiate(arrowPrefab, new Vector3(0f, 1.5f, 20f), Quaternion.identity).GetComponent<Projectile>();
-        arrow.Setup(archer, new Vector3(0f, 0f, -30f), 0f, Hit(20f, archer, true), null, null);
+        arrow.Setup(archer, new Vector3(0f, 0f, -30f), 0f, Hit(20f, archer), null, null);
         player.m_blockTimer = 0f;
         Engine.Step(0.05f);
         arrow.OnHit(player.GetComponent<Collider>(), player.transform.position);
@@ -91,9 +91,9 @@ internal static class Program
         return item;
     }
 
-    private static HitData Hit(float damage, Character attacker, bool ranged)
+    private static HitData Hit(float damage, Character attacker)
     {
-        HitData hit = new HitData { m_ranged = ranged };
+        HitData hit = new HitData();
         hit.m_damage.m_slash = damage;
         hit.SetAttacker(attacker);
         return hit;

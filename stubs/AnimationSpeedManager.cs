@@ -9,7 +9,7 @@ public static class AnimationSpeedManager
 
     private static readonly List<KeyValuePair<int, Handler>> s_handlers = new List<KeyValuePair<int, Handler>>();
 
-    public static void Add(Handler handler, int priority = 400) => s_handlers.Add(new KeyValuePair<int, Handler>(priority, handler));
+    public static void Add(Handler handler, int priority) => s_handlers.Add(new KeyValuePair<int, Handler>(priority, handler));
 
     /// <summary>Called by the game each frame with a character's base animation speed.</summary>
     public static double Run(Character character, double speed) =>

@@ -29,7 +29,6 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) => !(a == b);
         public override bool Equals(object other) => base.Equals(other);
         public override int GetHashCode() => base.GetHashCode();
-        public override string ToString() => name;
 
         public static void Destroy(Object obj)
         {

@@ -70,18 +70,18 @@ internal static class Host
         return player;
     }
 
-    public static T NewCharacter<T>(string name, ItemDrop.ItemData weapon = null) where T : Humanoid, new()
+    public static Humanoid NewHumanoid(string name, ItemDrop.ItemData weapon = null)
     {
         GameObject go = new GameObject(name);
         go.AddComponent<Collider>();
-        T character = go.AddComponent<T>();
+        Humanoid character = go.AddComponent<Humanoid>();
         character.m_leftItem = weapon;
         return character;
     }
 
-    public static HitData Hit(float damage, Character attacker = null, bool ranged = false)
+    public static HitData Hit(float damage, Character attacker = null)
     {
-        HitData hit = new HitData { m_ranged = ranged };
+        HitData hit = new HitData();
         hit.m_damage.m_slash = damage;
         hit.SetAttacker(attacker);
         return hit;

@@ -34,7 +34,7 @@ public class RangedTests
         Player player = Host.NewPlayer();
         player.transform.position = new Vector3(2f, 0f, 0f);
         player.m_lookDir = new Vector3(1f, 0f, 0f);
-        ParryArrow(player, Host.NewCharacter<Humanoid>("Archer"), blockTimer, speed);
+        ParryArrow(player, Host.NewHumanoid("Archer"), blockTimer, speed);
         Projectile back = SentBack(player).Single();
         Assert.Equal("arrow(Clone)", back.name);
         Assert.Equal(new Vector3(2f, 1.5f, 0f), back.transform.position);
@@ -48,7 +48,7 @@ public class RangedTests
     public void GuardOrReflectOffSendsNothingBack(float blockTimer, bool reflect)
     {
         Player player = Host.NewPlayer();
-        Host.With(PPRConfig.ProjectileReflect, reflect, () => ParryArrow(player, Host.NewCharacter<Humanoid>("Archer"), blockTimer, 30f));
+        Host.With(PPRConfig.ProjectileReflect, reflect, () => ParryArrow(player, Host.NewHumanoid("Archer"), blockTimer, 30f));
         Assert.Empty(SentBack(player));
     }
 
@@ -56,7 +56,7 @@ public class RangedTests
     public void ParriedAoeIsSetUpOnItsCopy()
     {
         Player player = Host.NewPlayer();
-        Aoe aoe = Shoot<Aoe>(ZNetScene.instance.GetPrefab("blob_aoe"), Host.NewCharacter<Humanoid>("Shaman"), 12f);
+        Aoe aoe = Shoot<Aoe>(ZNetScene.instance.GetPrefab("blob_aoe"), Host.NewHumanoid("Shaman"), 12f);
         Host.Block(player, 0.05f, () => aoe.OnHit(player.GetComponent<Collider>(), Vector3.zero));
         Aoe back = Object.FindObjectsOfType<Aoe>().Single(a => a.m_owner == player);
         Assert.Equal("blob_aoe(Clone)", back.name);
@@ -70,7 +70,7 @@ public class RangedTests
         Player player = Host.NewPlayer();
         GameObject bolt = new GameObject("bolt");
         bolt.AddComponent<Projectile>();
-        string log = ParryArrow(player, Host.NewCharacter<Humanoid>("Archer"), 0.05f, 30f, bolt);
+        string log = ParryArrow(player, Host.NewHumanoid("Archer"), 0.05f, 30f, bolt);
         Assert.Contains("투사체 반사: prefab 없음 (bolt)", log);
         Assert.Empty(SentBack(player));
     }
@@ -81,7 +81,7 @@ public class RangedTests
         Player player = Host.NewPlayer();
         player.m_lookDir = Vector3.zero;
         player.transform.rotation = Quaternion.LookRotation(new Vector3(0f, 0f, -1f));
-        ParryArrow(player, Host.NewCharacter<Humanoid>("Archer"), 0.05f, 30f);
+        ParryArrow(player, Host.NewHumanoid("Archer"), 0.05f, 30f);
         Assert.Equal(new Vector3(0f, 0f, -30f), SentBack(player).Single().m_vel);
     }
 
@@ -93,7 +93,7 @@ public class RangedTests
     public void RangedAttackersAreNotStaggered(bool arrow, ItemDrop.ItemData.ItemType? weapon, bool noStagger, bool staggered)
     {
         Player player = Host.NewPlayer();
-        Humanoid attacker = Host.NewCharacter<Humanoid>("Attacker", weapon == null ? null : Host.Item(weapon.Value));
+        Humanoid attacker = Host.NewHumanoid("Attacker", weapon == null ? null : Host.Item(weapon.Value));
         Host.With(PPRConfig.RangedNoStagger, noStagger, () =>
         {
             if (arrow) ParryArrow(player, attacker, 0.30f, 30f);
