@@ -14,6 +14,7 @@ public class DiagnosticsTests : IDisposable
 
     public DiagnosticsTests()
     {
+        _ = Host.Plugin; // loads the plugin and the scene when this class runs first
         Traverse.Create(typeof(PPRRemoveObjectsDiagnosticsPatch)).Field("_exceptionCount").SetValue(0);
         File.Delete(ReportPath);
     }
