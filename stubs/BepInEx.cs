@@ -90,7 +90,7 @@ namespace BepInEx.Configuration
             if (m_fileValues.TryGetValue((section, key), out string text))
             {
                 try { entry.Value = (T)TypeDescriptor.GetConverter(typeof(T)).ConvertFromString(null, CultureInfo.InvariantCulture, text); }
-                catch (Exception) { entry.Value = defaultValue; }
+                catch (Exception) { } // an unreadable value leaves the default
             }
             m_entries.RemoveAll(e => e.Section == section && e.Key == key);
             m_entries.Add(entry);

@@ -67,16 +67,23 @@ public class VfxTests
         Assert.Equal(0, player.transform.childCount);
     }
 
-    [Fact]
-    public void UnknownPrefabSpawnsNothing()
+    /// <summary>A perfect parry with the setting changed; returns the log of the frame after it.</summary>
+    private static string ParryWith(Player player, BepInEx.Configuration.ConfigEntry<string> entry, string value)
     {
-        Player player = Host.NewPlayer();
         string log = "";
-        Host.With(PPRConfig.VFXPrefab, "vfx_missing", () =>
+        Host.With(entry, value, () =>
         {
             Host.Block(player, 0.05f, Host.Hit(40f));
             log = Host.Capture(() => Host.Frames(1, 0.01f));
         });
+        return log;
+    }
+
+    [Fact]
+    public void UnknownPrefabSpawnsNothing()
+    {
+        Player player = Host.NewPlayer();
+        string log = ParryWith(player, PPRConfig.VFXPrefab, "vfx_missing");
         Assert.Contains("VFX 프리팹 없음: vfx_missing", log);
         Assert.Equal(0, player.transform.childCount);
     }
@@ -85,12 +92,7 @@ public class VfxTests
     public void BadColourLeavesCopyUncoloured()
     {
         Player player = Host.NewPlayer();
-        string log = "";
-        Host.With(PPRConfig.VFXColorHex, "#ZZZZZZ", () =>
-        {
-            Host.Block(player, 0.05f, Host.Hit(40f));
-            log = Host.Capture(() => Host.Frames(1, 0.01f));
-        });
+        string log = ParryWith(player, PPRConfig.VFXColorHex, "#ZZZZZZ");
         Assert.Contains("VFX 색상 파싱 실패: #ZZZZZZ", log);
         Assert.Equal(Color.white, Effect(player).GetComponent<Light>().color);
     }
