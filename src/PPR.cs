@@ -56,7 +56,7 @@ namespace PPR
         }
 
         [HarmonyPostfix]
-        public static void Postfix(Humanoid __instance, bool secondaryAttack)
+        public static void Postfix(Humanoid __instance, bool secondaryAttack, bool __result)
         {
             // Prefix sets the flag only when a counter actually fired, and Postfix clears it at
             // once. This relies on StartAttack never being re-entered between the two.
@@ -64,6 +64,10 @@ namespace PPR
             _counterHandled = false;
             try
             {
+                // When the game refuses the attack, for example for lack of stamina, no counter
+                // swing follows: its speed is dropped, and the window stays spent as for any
+                // failed counter.
+                if (!__result) { PPRState.DeactivateCounterSpeed((Player)__instance); return; }
                 // Writing back the value read in Prefix undoes the reset StartAttack makes, so the
                 // counter keeps the attack timing the player had before it.
                 _timeSinceLastAttackField?.SetValue(__instance, _savedTimeSinceLastAttack);

@@ -73,7 +73,7 @@ public class Humanoid : Character
     public bool StartAttack(Character target, bool secondaryAttack)
     {
         ItemDrop.ItemData weapon = GetCurrentWeapon();
-        if (weapon == null || (secondaryAttack && !weapon.HaveSecondaryAttack())) return false;
+        if (weapon == null || (secondaryAttack && !weapon.HaveSecondaryAttack()) || !HaveStamina()) return false;
         m_currentAttackIsSecondary = secondaryAttack;
         m_timeSinceLastAttack = 0f;
         m_attackTimer = AttackDuration;

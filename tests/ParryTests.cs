@@ -85,14 +85,17 @@ public class ParryTests
         Assert.Equal(!secondaryAttack, PPRState.IsParryWindowActive(player));
     }
 
-    [Fact]
-    public void CounterWithoutSecondaryAttackSpendsWindow()
+    [Theory]
+    [InlineData("no secondary attack", "카운터 실패")]
+    [InlineData("refused for lack of stamina", "카운터 속도 해제")]
+    public void FailedCounterSpendsWindowWithoutSpeed(string kind, string logged)
     {
         Player player = Host.NewPlayer();
         Host.Block(player, 0.05f, Host.Hit(40f));
-        player.m_rightItem = Host.Item(ItemDrop.ItemData.ItemType.OneHandedWeapon);
-        string log = Host.Capture(() => player.StartAttack(null, true));
-        Assert.Contains("카운터 실패", log);
+        if (kind == "no secondary attack") player.m_rightItem = Host.Item(ItemDrop.ItemData.ItemType.OneHandedWeapon);
+        else player.m_stamina = 0f;
+        string log = Host.Capture(() => Assert.False(player.StartAttack(null, true)));
+        Assert.Contains(logged, log);
         Assert.False(PPRState.IsParryWindowActive(player));
         Assert.False(PPRState.IsCounterSpeedActive(player));
     }
