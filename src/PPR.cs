@@ -98,7 +98,7 @@ namespace PPR
         {
             // A missing entry and an entry at zero both count as closed. ConsumeParry leaves a
             // zero entry rather than removing the player.
-            return _counterWindow.TryGetValue(player, out float ms) && ms > 0f;
+            return _counterWindow.TryGetValue(player, out float remaining) && remaining > 0f;
         }
 
         public static void ConsumeParry(Player player)
@@ -109,10 +109,10 @@ namespace PPR
 
         public static void Tick(Player player, float dt)
         {
-            if (!_counterWindow.TryGetValue(player, out float ms) || ms <= 0f) return;
+            if (!_counterWindow.TryGetValue(player, out float remaining) || remaining <= 0f) return;
             // Clamped at zero so the window can never go negative. With 0.5 left and dt 0.7 it
             // becomes 0, and the effect is destroyed on that same frame.
-            float next = Mathf.Max(0f, ms - dt);
+            float next = Mathf.Max(0f, remaining - dt);
             _counterWindow[player] = next;
             if (next <= 0f) DestroyParryVFX(player);
         }
