@@ -30,8 +30,8 @@ namespace PPR
                 // 블록 타이머가 0 이상이고 설정된 패링 윈도우 미만,
                 // 타임드 블록 보너스가 1.0 초과인 방어구, 스태미나 보유, 스태거 중이 아님
                 bool isTimingInWindow = timer >= 0f;
-                ItemDrop.ItemData blockingShield = PPRAccess.GetCurrentBlocker(player);
-                bool hasPerfectBlockCapability = blockingShield != null && blockingShield.m_shared.m_timedBlockBonus > 1.0f;
+                ItemDrop.ItemData blocker = PPRAccess.GetCurrentBlocker(player);
+                bool hasPerfectBlockCapability = blocker != null && blocker.m_shared.m_timedBlockBonus > 1.0f;
                 // An amount of zero asks only whether any stamina is left, not whether a specific
                 // cost can be paid.
                 bool isStaminaSufficient = PPRAccess.HaveStamina(player, 0f);
