@@ -47,7 +47,7 @@ namespace PPR
     }
 
     // =========================================================
-    //  패치 1: 투사체 반사 (Projectile Reflection) - 퍼펙트 패링 시
+    //  패치: 투사체 반사 (Projectile Reflection) - 퍼펙트 패링 시
     // =========================================================
     [HarmonyPatch]
     public static class PPRProjectileReflectPatch
